@@ -1,0 +1,37 @@
+using PCStorageGuard.App;
+
+namespace PCStorageGuard.Tests;
+
+/// <summary>
+/// ApplicationData points at a new temporary folder for each test, so the real profile is never touched.
+/// </summary>
+public sealed class LicenseTests : IDisposable
+{
+    private readonly TempFolder _profile = new();
+    private readonly string _licensePath;
+
+    public LicenseTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _profile.Path);
+        _licensePath = Path.Combine(_profile.Path, "Fendetor", "PCStorageGuard", "commercial-license.json");
+    }
+
+    public void Dispose() => _profile.Dispose();
+
+    [Fact]
+    public void Status_is_Free_without_a_saved_license_and_with_one_that_does_not_verify()
+    {
+        var service = new CommercialLicenseService();
+        var unlicensed = service.GetStatus();
+
+        Directory.CreateDirectory(Path.GetDirectoryName(_licensePath)!);
+        File.WriteAllText(_licensePath, """{ "signedPayload": "eyJlZGl0aW9uIjoicHJvIn0=", "signature": "AAAA" }""");
+        var saved = service.GetStatus();
+
+        Assert.False(unlicensed.IsProActive);
+        Assert.Equal("Free edition. Pro is available after paid activation.", unlicensed.Message);
+        Assert.False(saved.IsProActive);
+        Assert.Equal("Free", saved.Edition);
+        Assert.StartsWith("Saved license is not valid: ", saved.Message);
+    }
+}
