@@ -96,6 +96,20 @@ public sealed class ScanTests : IDisposable
     }
 
     [Fact]
+    public void Names_that_differ_only_in_case_scan_and_form_one_verified_group()
+    {
+        _temp.File("Photo.jpg", "same bytes");
+        _temp.File("photo.jpg", "same bytes");
+
+        var report = Scan(new ScanTarget("Pictures", _temp.Path));
+
+        Assert.Equal(2, report.TotalFiles);
+        var group = Assert.Single(report.DuplicateCandidateGroups);
+        Assert.True(group.IsContentVerified);
+        Assert.Equal(2, group.FileCount);
+    }
+
+    [Fact]
     public void Review_plan_and_text_report_list_the_same_rows()
     {
         LargeFile("Videos/movie.mkv", ReadOnlyFolderScanner.DefaultLargeFileThresholdBytes);

@@ -193,7 +193,6 @@ public sealed class ReadOnlyFolderScanner : IReadOnlyFolderScanner
         List<string> warnings)
     {
         // Key example: "Photo.JPG" and "photo.jpg" both of 2048 bytes share "photo|.jpg|2048".
-        // ToDictionary throws if two candidates share a path under case-insensitive comparison.
         var verifyPaths = candidates
             .GroupBy(file =>
                 $"{Path.GetFileNameWithoutExtension(file.Name).Trim().ToLowerInvariant()}|" +
@@ -202,7 +201,7 @@ public sealed class ReadOnlyFolderScanner : IReadOnlyFolderScanner
             .Where(group => group.Count() > 1)
             .SelectMany(group => group)
             .Select(file => file.Path)
-            .ToDictionary(path => path, StringComparer.OrdinalIgnoreCase);
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // With no name-and-size matches the input list is returned unchanged and no file is
         // opened.
@@ -216,7 +215,7 @@ public sealed class ReadOnlyFolderScanner : IReadOnlyFolderScanner
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (!verifyPaths.ContainsKey(file.Path))
+            if (!verifyPaths.Contains(file.Path))
             {
                 result.Add(file);
                 continue;
