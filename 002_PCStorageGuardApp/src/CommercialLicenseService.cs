@@ -13,7 +13,8 @@ internal sealed class CommercialLicenseService
 {
     public const string StripeCheckoutUrl = "https://fendetor.com/pc-storage-guard/checkout/stripe";
     public const string PayPalCheckoutUrl = "https://fendetor.com/pc-storage-guard/checkout/paypal";
-    public const string ActivationEndpoint = "https://fendetor.com/api/pcsg/license/activate";
+    public static string ActivationEndpoint
+        => Environment.GetEnvironmentVariable("PCSG_ACTIVATION_ENDPOINT") ?? "https://fendetor.com/api/pcsg/license/activate";
 
     private const string ProductId = "pc_storage_guard";
 

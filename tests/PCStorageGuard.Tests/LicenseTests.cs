@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using PCStorageGuard.App;
+using PCStorageGuard.Stubs;
 
 namespace PCStorageGuard.Tests;
 
@@ -16,7 +19,11 @@ public sealed class LicenseTests : IDisposable
         _licensePath = Path.Combine(_profile.Path, "Fendetor", "PCStorageGuard", "commercial-license.json");
     }
 
-    public void Dispose() => _profile.Dispose();
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PCSG_ACTIVATION_ENDPOINT", null);
+        _profile.Dispose();
+    }
 
     [Fact]
     public void Status_is_Free_without_a_saved_license_and_with_one_that_does_not_verify()
@@ -33,5 +40,25 @@ public sealed class LicenseTests : IDisposable
         Assert.False(saved.IsProActive);
         Assert.Equal("Free", saved.Edition);
         Assert.StartsWith("Saved license is not valid: ", saved.Message);
+    }
+
+    [Fact]
+    public async Task Activation_refused_by_the_server_stays_Free_and_saves_nothing()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new RefusingLicenseServer($"http://127.0.0.1:{port}/");
+        Environment.SetEnvironmentVariable("PCSG_ACTIVATION_ENDPOINT", $"http://127.0.0.1:{port}/api/activate");
+        var service = new CommercialLicenseService();
+
+        var refused = await service.ActivateAsync("abcd-1234 efgh");
+        var blank = await service.ActivateAsync("   ");
+
+        Assert.False(refused.IsProActive);
+        Assert.Equal("Activation failed: The license key was not accepted.", refused.Message);
+        Assert.False(File.Exists(_licensePath));
+        Assert.Equal("Enter a license key to activate Pro.", blank.Message);
     }
 }
