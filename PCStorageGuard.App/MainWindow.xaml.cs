@@ -57,7 +57,6 @@ public partial class MainWindow : Window
     {
         var summary = new StringBuilder();
         summary.AppendLine($"{report.TotalFiles:N0} files in {report.TotalDirectories:N0} folders, {report.TotalBytes:N0} bytes, {report.TotalSkippedItems:N0} skipped items.");
-        summary.AppendLine($"{report.DuplicateCandidateGroupCount:N0} duplicate groups of {report.DuplicateCandidateFileCount:N0} files, {report.PossibleDuplicateRecoverableBytes:N0} bytes possibly recoverable.");
         foreach (var folder in report.Folders)
         {
             foreach (var warning in folder.Warnings)
